@@ -1,0 +1,26 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Lacuna.Pki;
+
+namespace Lacuna.PkiExpress.Commands {
+	class GenerateKeyCommandResult {
+
+		public string Key { get; set; }
+		public string Csr { get; set; }
+
+		/// <summary>
+		/// Prints the key, then a blank line and the CSR only when one is present.
+		/// </summary>
+		public override string ToString() {
+			var out2 = new StringBuilder();
+			out2.AppendLine(Key);
+			if (!string.IsNullOrEmpty(Csr)) {
+				out2.AppendLine();
+				out2.AppendLine(Csr);
+			}
+			return out2.ToString();
+		}
+
+	}
+}
