@@ -82,7 +82,7 @@ namespace Lacuna.PkiExpress.Commands {
 		}
 
 		private void set(string argument) {
-			var m = Regex.Match(argument, "^([^=:]+)[=:]([^=:]+)$");
+			var m = Regex.Match(argument, "^([^=:]+)[=:](.+)$");
 			if (!m.Success) {
 				throw new BadSyntaxException("Bad setting syntax: " + argument + ".");
 			}
