@@ -15,7 +15,9 @@ namespace Security.Tests {
 
 		public string Path(string name) => System.IO.Path.Combine(this.Dir, name);
 
-		public (int Code, string Out, string Err, byte[] Bytes) Run(params string[] args) {
+		public (int Code, string Out, string Err, byte[] Bytes) Run(params string[] args) => this.Run((System.Collections.Generic.IEnumerable<string>)args);
+
+		public (int Code, string Out, string Err, byte[] Bytes) Run(System.Collections.Generic.IEnumerable<string> args) {
 			var info = new ProcessStartInfo("dotnet") { WorkingDirectory = this.Dir, RedirectStandardOutput = true, RedirectStandardError = true };
 			info.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Security.dll"));
 			foreach (var arg in args) {
