@@ -10,6 +10,10 @@ namespace Lacuna.Pki {
 
 	public interface ITrustArbitrator {
 		bool IsRootTrusted(PKCertificate root);
+		/// <summary>
+		/// Roots that chains may need beside the certificates at hand.
+		/// </summary>
+		IEnumerable<PKCertificate> Roots { get; }
 	}
 
 	public class TrustedRoots : ITrustArbitrator {
@@ -23,6 +27,8 @@ namespace Lacuna.Pki {
 		public bool IsRootTrusted(PKCertificate root) {
 			return this.roots.Any(r => ByteUtils.ByteArraySequenceEqual(r.ThumbprintSHA1, root.ThumbprintSHA1));
 		}
+
+		public IEnumerable<PKCertificate> Roots => this.roots;
 	}
 
 	public class LinkedTrustArbitrator : ITrustArbitrator {
@@ -36,6 +42,8 @@ namespace Lacuna.Pki {
 		public bool IsRootTrusted(PKCertificate root) {
 			return this.arbitrators.Any(a => a.IsRootTrusted(root));
 		}
+
+		public IEnumerable<PKCertificate> Roots => this.arbitrators.SelectMany(a => a.Roots);
 	}
 
 	public static class TrustArbitrators {
@@ -51,6 +59,9 @@ namespace Lacuna.Pki {
 		public static ITrustArbitrator PkiBrazil { get; } = new TrustedRoots();
 
 		private class SystemRoots : ITrustArbitrator {
+
+			public IEnumerable<PKCertificate> Roots => new PKCertificate[0];
+
 			public bool IsRootTrusted(PKCertificate root) {
 				using (var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine)) {
 					store.Open(OpenFlags.ReadOnly);
@@ -99,7 +110,7 @@ namespace Lacuna.Pki {
 				chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority | X509VerificationFlags.IgnoreNotTimeValid;
 				chain.ChainPolicy.DisableCertificateDownloads = !(options?.DownloadIssuers ?? true);
 				chain.ChainPolicy.UrlRetrievalTimeout = PkiConfig.CAIssuersDownloadTimeout;
-				chain.ChainPolicy.ExtraStore.AddRange((extraCertificates ?? new X509Certificate2[0]).ToArray());
+				chain.ChainPolicy.ExtraStore.AddRange((extraCertificates ?? new X509Certificate2[0]).Concat(trust.Roots.Select(r => r.Certificate)).ToArray());
 				chain.Build(certificate.Certificate);
 				chainCertificates?.AddRange(chain.ChainElements.Select(e => e.Certificate));
 				var problems = chain.ChainElements.SelectMany(e => e.ChainElementStatus).Where(s => (s.Status & ~(X509ChainStatusFlags.UntrustedRoot | X509ChainStatusFlags.PartialChain | X509ChainStatusFlags.NotTimeValid)) != 0).ToList();
