@@ -16,7 +16,8 @@ namespace Security.Tests {
 		private readonly string signature;
 
 		public CompleteAuthTests() {
-			var (ca, user) = ProgramRun.MakeCertificates();
+			var (ca, users) = ProgramRun.MakeCertificates();
+			var user = users[0];
 			File.WriteAllBytes(this.p.Path("ca.cer"), ca.RawData);
 			File.WriteAllBytes(this.p.Path("user.cer"), user.RawData);
 			this.nonceArg = Convert.ToBase64String(this.nonce).Replace('+', '-').Replace('/', '_').TrimEnd('=');

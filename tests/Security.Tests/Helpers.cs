@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -9,7 +10,7 @@ namespace Security.Tests {
 	/// <summary>
 	/// Runs the built program as a user would, in a folder of its own that is also its HOME.
 	/// </summary>
-	class ProgramRun {
+	public class ProgramRun {
 
 		public string Dir { get; } = Directory.CreateTempSubdirectory("security-test").FullName;
 
@@ -34,18 +35,20 @@ namespace Security.Tests {
 		}
 
 		/// <summary>
-		/// A CA and a user certificate that it issued, both with their keys.
+		/// A CA and the user certificates that it issued, with their keys.
 		/// </summary>
-		public static (X509Certificate2 Ca, X509Certificate2 User) MakeCertificates(string userName = "Test User") {
+		public static (X509Certificate2 Ca, X509Certificate2[] Users) MakeCertificates(params string[] userNames) {
 			var caKey = RSA.Create(2048);
 			var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 			caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
 			caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
 			var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-			var userKey = RSA.Create(2048);
-			var userRequest = new CertificateRequest("CN=" + userName, userKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-			var user = userRequest.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddDays(30), new byte[] { 1, 2, 3, 4 }).CopyWithPrivateKey(userKey);
-			return (ca, user);
+			var users = (userNames.Length == 0 ? new[] { "Test User" } : userNames).Select((name, i) => {
+				var userKey = RSA.Create(2048);
+				var userRequest = new CertificateRequest("CN=" + name, userKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+				return userRequest.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddDays(30), new byte[] { 1, 2, 3, (byte)i }).CopyWithPrivateKey(userKey);
+			}).ToArray();
+			return (ca, users);
 		}
 	}
 }
