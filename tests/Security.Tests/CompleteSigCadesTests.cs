@@ -28,7 +28,7 @@ namespace Security.Tests {
 		/// Writes transfer data as the start step would and returns the signature over its
 		/// signed attributes (content-type and message-digest).
 		/// </summary>
-		public static string Start(ProgramRun p, X509Certificate2 signer, byte[] data, string policy, bool detached = false, string tsaUrl = null) {
+		public static string Start(ProgramRun p, X509Certificate2 signer, byte[] data, string policy, bool detached = false, string tsaUrl = null, string tsaBasicAuth = null, string tsaToken = null) {
 			var w = new AsnWriter(AsnEncodingRules.DER);
 			using (w.PushSetOf()) {
 				using (w.PushSequence()) {
@@ -41,7 +41,7 @@ namespace Security.Tests {
 				}
 			}
 			var attributes = w.Encode();
-			File.WriteAllText(p.Path("td.json"), JsonConvert.SerializeObject(new { Format = "Cades", Policy = policy, Certificate = signer.RawData, ToSignData = attributes, Detached = detached, TsaUrl = tsaUrl, TsaBasicAuth = "user:pass" }));
+			File.WriteAllText(p.Path("td.json"), JsonConvert.SerializeObject(new { Format = "Cades", Policy = policy, Certificate = signer.RawData, ToSignData = attributes, Detached = detached, TsaUrl = tsaUrl, TsaBasicAuth = tsaBasicAuth, TsaToken = tsaToken }));
 			return Convert.ToBase64String(signer.GetRSAPrivateKey().SignData(attributes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 		}
 
