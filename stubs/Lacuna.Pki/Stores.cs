@@ -69,7 +69,7 @@ namespace Lacuna.Pki.Stores {
 
 		public List<PKCertificateWithKey> GetCertificatesWithKey() {
 			using (var store = new X509Store(StoreName.My, this.location)) {
-				store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+				store.Open(OpenFlags.ReadOnly);
 				return store.Certificates.Where(c => c.HasPrivateKey).Select(c => new PKCertificateWithKey(c)).ToList();
 			}
 		}
