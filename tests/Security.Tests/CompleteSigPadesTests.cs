@@ -63,7 +63,7 @@ namespace Security.Tests {
 		public static SignerInformation VerifiedSigner(byte[] pdf) {
 			var (prepared, signedBytes) = PreparePdf();
 			var a = Encoding.ASCII.GetString(prepared).IndexOf("/Contents <") + 11;
-			var cms = new CmsSignedData(new CmsProcessableByteArray(signedBytes), Convert.FromHexString(Encoding.ASCII.GetString(pdf, a, 16384)).Reverse().SkipWhile(x => x == 0).Reverse().ToArray());
+			var cms = new CmsSignedData(new CmsProcessableByteArray(signedBytes), new Org.BouncyCastle.Asn1.Asn1InputStream(Convert.FromHexString(Encoding.ASCII.GetString(pdf, a, 16384))).ReadObject().GetEncoded());
 			var signer = cms.GetSignerInfos().GetSigners().Single();
 			Assert.True(signer.Verify(cms.GetCertificates().EnumerateMatches(signer.SignerID).First()));
 			return signer;
