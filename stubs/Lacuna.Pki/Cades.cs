@@ -125,7 +125,7 @@ namespace Lacuna.Pki.Cades {
 			var chain = new List<X509Certificate2>();
 			var extra = this.coSigned?.Certificates?.Cast<Asn1Encodable>().Select(c => X509CertificateLoader.LoadCertificate(c.GetEncoded()));
 			var signerInfo = CmsSignerInfo.Build(this.certificate, spec.DigestAlgorithms[0], this.signedAttributes, this.signature, signedData, spec.TrustArbitrator, this.validationConfigurator, this.timestampRequester, extra, chain);
-			var certificates = spec.CertificateInclusion == InclusionLevel.EndCertificate ? chain.Take(1) : spec.CertificateInclusion == InclusionLevel.ChainExceptRoot ? chain.Where(c => c.SubjectName.RawData.SequenceEqual(c.IssuerName.RawData) == false) : chain;
+			var certificates = spec.CertificateInclusion == InclusionLevel.EndCertificate ? chain.Take(1) : spec.CertificateInclusion == InclusionLevel.ChainExceptRoot ? chain.Where(c => !ValidationResults.IsSelfIssued(c)) : chain;
 			var encapsulated = this.coSigned?.EncapContentInfo ?? new ContentInfo(CmsObjectIdentifiers.Data, this.encapsulateContent ? new BerOctetString(signedData) : null);
 			this.result = CmsSignerInfo.Join(this.coSigned, encapsulated, signerInfo, certificates);
 		}

@@ -116,10 +116,14 @@ namespace Lacuna.Pki {
 				var problems = chain.ChainElements.SelectMany(e => e.ChainElementStatus).Where(s => (s.Status & ~(X509ChainStatusFlags.UntrustedRoot | X509ChainStatusFlags.PartialChain | X509ChainStatusFlags.NotTimeValid)) != 0).ToList();
 				results.Check(problems.Count == 0, "CertificateChain", problems.Count == 0 ? "Certificate chain built" : "Certificate chain: " + string.Join(", ", problems.Select(p => p.StatusInformation.Trim())));
 				var root = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
-				var trusted = root.SubjectName.RawData.SequenceEqual(root.IssuerName.RawData) && trust.IsRootTrusted(new PKCertificate(root));
+				var trusted = IsSelfIssued(root) && trust.IsRootTrusted(new PKCertificate(root));
 				results.Check(trusted, "TrustedRoot", trusted ? "Root trusted: " + root.Subject : "The certificate chain does not reach a trusted root (last certificate: " + root.Subject + ")");
 			}
 			return results;
+		}
+
+		internal static bool IsSelfIssued(X509Certificate2 certificate) {
+			return certificate.SubjectName.RawData.SequenceEqual(certificate.IssuerName.RawData);
 		}
 	}
 

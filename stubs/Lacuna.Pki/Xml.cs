@@ -81,7 +81,8 @@ namespace Lacuna.Pki.Xml {
 			var signatureElement = (XmlElement)this.document.ImportNode(prepared.DocumentElement, true);
 			var namespaces = new XmlNamespaceManager(this.document.NameTable);
 			namespaces.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
-			signatureElement.SelectSingleNode("ds:SignatureValue", namespaces).InnerText = Convert.ToBase64String(this.signature);
+			var signatureValue = signatureElement.SelectSingleNode("ds:SignatureValue", namespaces);
+			signatureValue.InnerText = Convert.ToBase64String(this.signature);
 			var certificateNode = signatureElement.SelectSingleNode("ds:KeyInfo/ds:X509Data/ds:X509Certificate", namespaces) ?? throw new InvalidOperationException("The Signature's KeyInfo holds no certificate");
 			var certificate = PKCertificate.Decode(Convert.FromBase64String(certificateNode.InnerText));
 			this.place(signatureElement);
@@ -99,7 +100,7 @@ namespace Lacuna.Pki.Xml {
 				// The XAdES signature timestamp: over the canonical SignatureValue element.
 				var transform = new XmlDsigExcC14NTransform();
 				var valueDocument = new XmlDocument { PreserveWhitespace = true };
-				valueDocument.AppendChild(valueDocument.ImportNode(signatureElement.SelectSingleNode("ds:SignatureValue", namespaces), true));
+				valueDocument.AppendChild(valueDocument.ImportNode(signatureValue, true));
 				transform.LoadInput(valueDocument);
 				var digest = transform.GetDigestedOutput(System.Security.Cryptography.SHA256.Create());
 				var token = this.timestampRequester.GetTimestamp(digest, DigestAlgorithm.SHA256);

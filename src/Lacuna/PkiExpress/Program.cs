@@ -45,17 +45,14 @@ namespace Lacuna.PkiExpress {
 		}
 
 		private static void printResult(object result) {
+			var lines = (result as IConsoleResult)?.GetConsoleOutput().SelectMany(s => s.Lines) ?? result as IEnumerable<string>;
 			if (result == null) {
 				return;
-			} else if (result is IConsoleResult consoleResult) {
-				foreach (var line in consoleResult.GetConsoleOutput().SelectMany(s => s.Lines)) {
-					Console.WriteLine(line);
-				}
 			} else if (result is IBinaryResult binaryResult) {
 				using (var stdout = Console.OpenStandardOutput()) {
 					stdout.Write(binaryResult.GetBinary());
 				}
-			} else if (result is IEnumerable<string> lines) {
+			} else if (lines != null) {
 				foreach (var line in lines) {
 					Console.WriteLine(line);
 				}

@@ -52,7 +52,6 @@ namespace Lacuna.PkiExpress.ConsoleOutput {
 			var section = new ConsoleOutputSection();
 			section.Lines.AddRange(table.GetLines());
 			this.sections.Add(section);
-			this.sections.Add(new ConsoleOutputSection());
 		}
 
 		public IEnumerable<ConsoleOutputSection> GetOutput() {
