@@ -16,9 +16,8 @@ namespace Security.Tests {
 		private readonly string signature;
 
 		public CompleteAuthTests() {
-			var (ca, users) = ProgramRun.MakeCertificates();
+			var users = this.p.MakeCertificates();
 			var user = users[0];
-			File.WriteAllBytes(this.p.Path("ca.cer"), ca.RawData);
 			File.WriteAllBytes(this.p.Path("user.cer"), user.RawData);
 			this.nonceArg = Convert.ToBase64String(this.nonce).Replace('+', '-').Replace('/', '_').TrimEnd('=');
 			this.signature = Convert.ToBase64String(user.GetRSAPrivateKey().SignData(this.nonce, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));

@@ -18,9 +18,8 @@ namespace Security.Tests {
 		private readonly byte[] data = System.Text.Encoding.UTF8.GetBytes("hello, signed world");
 
 		public CompleteSigCadesTests() {
-			var (ca, users) = ProgramRun.MakeCertificates("Test User", "Second");
+			var users = this.p.MakeCertificates("Test User", "Second");
 			(this.user, this.second) = (users[0], users[1]);
-			File.WriteAllBytes(this.p.Path("ca.cer"), ca.RawData);
 			File.WriteAllBytes(this.p.Path("doc.txt"), this.data);
 		}
 

@@ -17,9 +17,8 @@ namespace Security.Tests {
 		private readonly X509Certificate2 user;
 
 		public CompleteSigPadesTests() {
-			var (ca, users) = ProgramRun.MakeCertificates();
+			var users = this.p.MakeCertificates();
 			this.user = users[0];
-			File.WriteAllBytes(this.p.Path("ca.cer"), ca.RawData);
 		}
 
 		/// <summary>

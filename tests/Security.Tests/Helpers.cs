@@ -35,9 +35,9 @@ namespace Security.Tests {
 		}
 
 		/// <summary>
-		/// A CA and the user certificates that it issued, with their keys.
+		/// The user certificates, with their keys, that a CA issued; the CA's is written to ca.cer.
 		/// </summary>
-		public static (X509Certificate2 Ca, X509Certificate2[] Users) MakeCertificates(params string[] userNames) {
+		public X509Certificate2[] MakeCertificates(params string[] userNames) {
 			var caKey = RSA.Create(2048);
 			var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 			caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
@@ -48,7 +48,8 @@ namespace Security.Tests {
 				var userRequest = new CertificateRequest("CN=" + name, userKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 				return userRequest.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddDays(30), new byte[] { 1, 2, 3, (byte)i }).CopyWithPrivateKey(userKey);
 			}).ToArray();
-			return (ca, users);
+			File.WriteAllBytes(this.Path("ca.cer"), ca.RawData);
+			return users;
 		}
 	}
 }

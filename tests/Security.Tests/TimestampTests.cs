@@ -26,9 +26,8 @@ namespace Security.Tests {
 		private readonly byte[] data = { 1, 2, 3 };
 
 		public TimestampTests() {
-			var (ca, users) = ProgramRun.MakeCertificates();
+			var users = this.p.MakeCertificates();
 			this.user = users[0];
-			File.WriteAllBytes(this.p.Path("ca.cer"), ca.RawData);
 			File.WriteAllBytes(this.p.Path("doc.bin"), this.data);
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
