@@ -44,6 +44,9 @@ namespace Security.Tests {
 			Assert.Equal(0, this.p.Run("EditPdf", "two.pdf", "changes.json", "-ow").Code);
 			Assert.Equal(new[] { 2, 3 }, this.textsPerPage("two.pdf"));
 			Assert.Empty(Directory.GetFiles(this.p.Path("tmp")));
+			File.WriteAllText(this.p.Path("bad.pdf"), "not a pdf");
+			Assert.Equal((int)ReturnCodes.UnexpectedError, this.p.Run("EditPdf", "bad.pdf", "changes.json", "-ow").Code);
+			Assert.Empty(Directory.GetFiles(this.p.Path("tmp")));
 		}
 
 		[Fact]

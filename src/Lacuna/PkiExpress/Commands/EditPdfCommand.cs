@@ -71,19 +71,22 @@ namespace Lacuna.PkiExpress.Commands {
 				// otherwise, write to a temporary file and copy it over the original
 				var tempFile = Path.Combine(Configuration.ConfigManager.UserTempDir, Guid.NewGuid().ToString());
 
-				using (var input = Util.OpenFileRead(pdfArg)) {
-					using (var output = File.Create(tempFile)) {
-						pdfMarker.WriteMarks(input, output);
-					}
-				}
-
-				File.Copy(tempFile, pdfArg, true);
-				// If the temp file cannot be deleted, this is only logged; the PDF has already
-				// been replaced.
 				try {
-					File.Delete(tempFile);
-				} catch (Exception ex) {
-					logger.Information(ex, "Error deleting temporary file after editing PDF. Ignored");
+					using (var input = Util.OpenFileRead(pdfArg)) {
+						using (var output = File.Create(tempFile)) {
+							pdfMarker.WriteMarks(input, output);
+						}
+					}
+
+					File.Copy(tempFile, pdfArg, true);
+				} finally {
+					// The temp file is deleted whether or not the PDF was replaced; if it cannot
+					// be deleted, this is only logged.
+					try {
+						File.Delete(tempFile);
+					} catch (Exception ex) {
+						logger.Information(ex, "Error deleting temporary file after editing PDF. Ignored");
+					}
 				}
 			}
 
