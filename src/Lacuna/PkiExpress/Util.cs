@@ -108,17 +108,17 @@ namespace Lacuna.PkiExpress {
                 return store.GetCertificatesWithKey();
 			}
 			
-            WindowsCertificateStore store2;
+            WindowsCertificateStore windowsStore;
             if (options.Machine) {
                 // computer's certificate store
-                store2 = WindowsCertificateStore.LoadPersonalLocalMachine();
+                windowsStore = WindowsCertificateStore.LoadPersonalLocalMachine();
                 storeDescription = "repositório de certificados do computador";
             } else {
                 // current user's certificate store
-                store2 = WindowsCertificateStore.LoadPersonalCurrentUser();
+                windowsStore = WindowsCertificateStore.LoadPersonalCurrentUser();
                 storeDescription = "repositório de certificados do usuário atual";
             }
-            return store2.GetCertificatesWithKey();			
+            return windowsStore.GetCertificatesWithKey();			
 		}
 
         public static PKCertificateWithKey GetCertificateWithKey(CommonOptions options) {

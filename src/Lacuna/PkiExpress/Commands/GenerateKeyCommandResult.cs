@@ -13,13 +13,13 @@ namespace Lacuna.PkiExpress.Commands {
 		/// Prints the key, then a blank line and the CSR only when one is present.
 		/// </summary>
 		public override string ToString() {
-			var out2 = new StringBuilder();
-			out2.AppendLine(Key);
+			var output = new StringBuilder();
+			output.AppendLine(Key);
 			if (!string.IsNullOrEmpty(Csr)) {
-				out2.AppendLine();
-				out2.AppendLine(Csr);
+				output.AppendLine();
+				output.AppendLine(Csr);
 			}
-			return out2.ToString();
+			return output.ToString();
 		}
 
 	}
