@@ -158,8 +158,7 @@ namespace Lacuna.PkiExpress.Commands {
 			// that id is signed.
 			if (string.IsNullOrEmpty(transferData.XmlElementId)) {
 				// FullXmlSigner
-				var fullSigner = new FullXmlSigner();
-				xmlSigner = fullSigner;
+				xmlSigner = new FullXmlSigner();
 			} else {
 				// XmlElementSigner
 				var elementSigner = new XmlElementSigner();

@@ -106,7 +106,7 @@ namespace Lacuna.PkiExpress.Commands {
 				throw new BadSyntaxException("Unknown config setting: " + name);
 			}
 
-			Console.WriteLine((Configuration.ConfigManager.Get(setting, effective)));
+			Console.WriteLine(Configuration.ConfigManager.Get(setting, effective));
 		}
 		
 		private void list(bool effective) {

@@ -56,8 +56,7 @@ namespace Lacuna.PkiExpress.Commands {
 			var coordinatesSystem = new PdfCoordinatesSystem { PageOptimization = pdfChangesModel.PageOptimization, MeasurementUnits = PadesMeasurementUnits.Centimeters };
 			foreach (var mark in pdfChangesModel.Marks) {
 				// No certificate is given, so marks are built without signer details.
-				var mark2 = mark.ToEntity(coordinatesSystem, options, (PKCertificate)null);
-				pdfMarker.AddMark(mark2);
+				pdfMarker.AddMark(mark.ToEntity(coordinatesSystem, options, null));
 			}
 
 			// if we have the path for a file to be written to, write to that file
